@@ -3,7 +3,6 @@
  * channel built from the binding and endpoint address given at construction.
  */
 using CoreWCF;
-using CoreWCF.Channels;
 using System.CodeDom.Compiler;
 using System.Threading.Tasks;
 using Share3DPreviewUploadTool.ScanImport01.ServiceModel;

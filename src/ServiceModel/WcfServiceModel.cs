@@ -6,7 +6,6 @@
  */
 using System;
 using CoreWCF;
-using CoreWCF.Channels;
 using System.CodeDom.Compiler;
 using System.Threading.Tasks;
 using Share3DPreviewUploadTool.Common.DataContracts;
