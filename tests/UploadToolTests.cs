@@ -28,13 +28,15 @@ namespace Share3DPreviewUploadTool.Tests
         {
             using var tool = new ToolRun();
             tool.Metadata("0", Upload);
-            tool.UserSettings("<EnforceShare3DPreview>true</EnforceShare3DPreview><StartMyiTeroConnectorRetryCount>0</StartMyiTeroConnectorRetryCount><StartMyiTeroConnectorRetryDelaySeconds>0</StartMyiTeroConnectorRetryDelaySeconds>");
+            // An unknown name and a value that does not convert are passed over; the retry count
+            // keeps its default of 3.
+            tool.UserSettings("<Unknown>1</Unknown><StartMyiTeroConnectorRetryCount>many</StartMyiTeroConnectorRetryCount><EnforceShare3DPreview>true</EnforceShare3DPreview><StartMyiTeroConnectorRetryDelaySeconds>0</StartMyiTeroConnectorRetryDelaySeconds>");
             tool.UnreachableConnector();
 
             var (exitCode, output) = tool.Run(Name, tool.Request());
 
             Assert.Equal((int)Share3DPreviewExitCodes.OtherCommunicationFailure, exitCode);
-            Assert.Contains("Try 1 of 1.", output);
+            Assert.Contains("Try 4 of 4.", output);
         }
 
         /// <summary>
