@@ -95,7 +95,7 @@ namespace Share3DPreviewUploadTool.Tests
                 {
                     using var connector = Process.GetProcessById(info.ProcessId);
                     connector.Kill();
-                    connector.WaitForExit();
+                    connector.WaitForExit(5000);
                 }
                 catch (ArgumentException)
                 {
