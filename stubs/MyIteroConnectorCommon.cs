@@ -91,8 +91,9 @@ namespace myIteroConnector.Common
                 return null;
             }
 
-            using var stream = File.OpenRead(path);
-            return (T?)new XmlSerializer(typeof(T)).Deserialize(stream);
+            var loaded = DentalConfig.Utils.XmlHelper.DeserializeFromXml<T>(path);
+            loaded.ThrowFirstError();
+            return loaded.Result;
         }
 
         private void Save<T>(string fileName, T value)

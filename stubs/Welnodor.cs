@@ -8,7 +8,6 @@ using System.IO;
 using System.Linq;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
-using System.Xml.Serialization;
 using DentalConfig.Utils;
 using log4net;
 
@@ -32,12 +31,12 @@ namespace Welnodor.ThirdPartyConnector.Common.Services
         {
             try
             {
-                var serializer = new XmlSerializer(typeof(T));
                 var result = new List<T>();
                 foreach (var file in Directory.GetFiles(directory, "*" + _extension).OrderBy(f => Path.GetFileName(f), StringComparer.Ordinal))
                 {
-                    using var stream = File.OpenRead(file);
-                    result.Add((T)serializer.Deserialize(stream)!);
+                    var metadata = XmlHelper.DeserializeFromXml<T>(file);
+                    metadata.ThrowFirstError();
+                    result.Add(metadata.Result!);
                 }
 
                 _logger.Debug($"Loaded {result.Count} {_extension} files from directory '{directory}'.");
