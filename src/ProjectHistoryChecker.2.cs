@@ -69,7 +69,7 @@ internal class ProjectHistoryChecker
         {
             // A single unreadable file drops all metadata for the directory, not just that file.
             _logger.Error($"Could not load transfer metadata from directory '{projectDir}'.", ex);
-            return meta;
+            return new List<MyIteroTransferMetadata>();
         }
     }
 

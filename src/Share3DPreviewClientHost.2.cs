@@ -49,12 +49,20 @@ namespace Share3DPreviewUploadTool.ScanImport01
             {
                 try
                 {
-                    // Close can throw CommunicationException or TimeoutException on a faulted
-                    // channel; only ObjectDisposedException is swallowed.
+                    // Close throws CommunicationException or TimeoutException on a faulted
+                    // channel, which is then aborted instead.
                     _client.Close();
                 }
                 catch (ObjectDisposedException)
                 {
+                }
+                catch (CommunicationException)
+                {
+                    _client.Abort();
+                }
+                catch (TimeoutException)
+                {
+                    _client.Abort();
                 }
             }
 

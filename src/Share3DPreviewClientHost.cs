@@ -77,6 +77,14 @@ namespace Share3DPreviewUploadTool.ScanImport01
                 {
 
                 }
+                catch (CommunicationException)
+                {
+                    _client.Abort();
+                }
+                catch (TimeoutException)
+                {
+                    _client.Abort();
+                }
             }
 
             _disposed = true;
