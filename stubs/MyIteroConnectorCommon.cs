@@ -34,9 +34,9 @@ namespace myIteroConnector.Common.Model
 
 namespace myIteroConnector.Model
 {
-    public class DentalShareSettings
+    public class DentalShareSettings : DentalConfig.ApplicationSettingsProviderBase
     {
-        public string myIteroConfigDir => Path.Join(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), "myIteroConnector");
+        public string myIteroConfigDir => Path.Join(UserSettingsDirectory, "myIteroConnector");
     }
 }
 
