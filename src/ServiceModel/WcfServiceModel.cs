@@ -2,7 +2,8 @@
  * Declares the service contract shared by the client proxy and the dispatcher: one async operation
  * that takes the upload request and declares two typed faults. The client host turns those faults
  * into exit codes. The dispatcher part wires an invoker for this operation by hand, registered
- * under the operation's full signature string. A marker attribute flags the registration method.
+ * under the operation's full signature string. As a module initializer, the registration runs when
+ * the assembly loads.
  */
 using System;
 using CoreWCF;
@@ -31,7 +32,7 @@ namespace CoreWCF.Dispatcher
     internal sealed class OperationInvokerRegistrar
     {
         
-        [global::System.Runtime.CompilerServices.OperationInvokerRegistration]
+        [global::System.Runtime.CompilerServices.ModuleInitializer]
         internal static void RegisterOperationInvokers()
         {
             Share3DPreviewOperationInvoker.RegisterOperationInvoker();
@@ -74,13 +75,5 @@ namespace CoreWCF.Dispatcher
             // will not be found for this method.
             DispatchOperationRuntimeHelpers.RegisterOperationInvoker("Share3DPreviewUploadTool.ScanImport01.ServiceModel.IShare3DPreviewService.Share3DPreview(Share3DPreviewUploadTool.Common.DataContracts.UploadFileToiTeroRequest)", invoker);
         }
-    }
-}
-
-namespace System.Runtime.CompilerServices
-{
-    [AttributeUsage(AttributeTargets.Method, AllowMultiple = false)]
-    internal sealed class OperationInvokerRegistrationAttribute : Attribute
-    {
     }
 }

@@ -42,7 +42,6 @@ namespace myIteroConnector
             var listener = new HttpListener();
             listener.Prefixes.Add($"http://localhost:{port}/");
             listener.Start();
-            OperationInvokerRegistrar.RegisterOperationInvokers();
             storage.SaveConnectorInfo(new ThirdPartyConnectorInfo { ProcessId = Environment.ProcessId, Port = port });
 
             var service = new Share3DPreviewService(config);
