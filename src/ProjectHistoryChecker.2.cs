@@ -57,8 +57,7 @@ internal class ProjectHistoryChecker
 
             foreach (var file in files)
             {
-                MyIteroTransferMetadata m = MyIteroTransferMetadata.Load(file);
-                meta.Add(m);
+                meta.Add(MyIteroTransferMetadata.Load(file));
             }
 
             _logger.Debug(

@@ -49,31 +49,27 @@ namespace CoreWCF.Dispatcher
             // failing the cast.
             var arg = inputs[0] == null ? default(Share3DPreviewUploadTool.Common.DataContracts.UploadFileToiTeroRequest) : (Share3DPreviewUploadTool.Common.DataContracts.UploadFileToiTeroRequest)inputs[0];
             await ((Share3DPreviewUploadTool.ScanImport01.ServiceModel.IShare3DPreviewService)@instance).Share3DPreview(arg);
-            var rtn = AllocateOutputs();
             // The operation returns a plain Task and has no out parameters, so the return value is
             // null and the outputs array is empty.
-            return new System.ValueTuple<object, object[]>(null, rtn);
+            return new System.ValueTuple<object, object[]>(null, AllocateOutputs());
         }
         
         public object[] AllocateInputs()
         {
             // One slot for the single request parameter.
-            var rtn = new object[1];
-            return rtn;
+            return new object[1];
         }
         
         private object[] AllocateOutputs()
         {
-            var rtn = Array.Empty<object>();
-            return rtn;
+            return Array.Empty<object>();
         }
 
         internal static void RegisterOperationInvoker()
         {
-            var invoker = new Share3DPreviewOperationInvoker();
             // The key must match the operation's full signature text exactly, or the registration
             // will not be found for this method.
-            DispatchOperationRuntimeHelpers.RegisterOperationInvoker("Share3DPreviewUploadTool.ScanImport01.ServiceModel.IShare3DPreviewService.Share3DPreview(Share3DPreviewUploadTool.Common.DataContracts.UploadFileToiTeroRequest)", invoker);
+            DispatchOperationRuntimeHelpers.RegisterOperationInvoker("Share3DPreviewUploadTool.ScanImport01.ServiceModel.IShare3DPreviewService.Share3DPreview(Share3DPreviewUploadTool.Common.DataContracts.UploadFileToiTeroRequest)", new Share3DPreviewOperationInvoker());
         }
     }
 }

@@ -19,7 +19,7 @@ namespace Share3DPreviewUploadTool.Common
                                               .Select(p => p.Trim())
                                               .ToList();
 
-            var request = new Share3DPreviewRequest
+            return new Share3DPreviewRequest
             {
                 Share3DPreviewPath = parameters[0],
                 ImportedOrderId = parameters[1],
@@ -32,8 +32,6 @@ namespace Share3DPreviewUploadTool.Common
                 LastWriteDate = parameters[8],
                 ProjectGuid = parameters.ElementAtOrDefault(9)
             };
-
-            return request;
         }
     }
 }
