@@ -219,7 +219,7 @@ namespace Share3DPreviewUploadTool.ScanImport01
                 _logger.Warn($"The upload tool could not communicate with the service from MyiTero Connector. Try {tryCount + 1u} of {maxRetryCount + 1u}.", ex);
 
                 // Incrementing before the comparison is what ends the recursion.
-                tryCount++; // This prevents an infinite loop, retryCount counts up finally
+                tryCount++; // This prevents an infinite loop, tryCount counts up finally
                 await Task.Delay((int)(Config.ApplicationSettings.StartMyiTeroConnectorRetryDelaySeconds * 1000));
 
                 if (tryCount > maxRetryCount)

@@ -38,12 +38,12 @@ namespace Share3DPreviewUploadTool.ScanImport01
             }
 
             // Load metadata history
-            var tmfh = new TransferMetadataFileHandler<MyIteroTransferMetadata>(
+            var metadataFileHandler = new TransferMetadataFileHandler<MyIteroTransferMetadata>(
                     _logger, KnownMyiTeroExtensions.myIteroMetaExtension);
 
             // List order comes from the loader, and that order decides which upload counts as the
             // last one.
-            var metadata = tmfh.LoadTransferMetadataFromDirectory(projectDir);
+            var metadata = metadataFileHandler.LoadTransferMetadataFromDirectory(projectDir);
 
             if (metadata.Success is false)
             {

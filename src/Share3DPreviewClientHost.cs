@@ -34,7 +34,7 @@ namespace Share3DPreviewUploadTool.ScanImport01
         private bool _disposed = false;
 
         /// <summary>
-        /// Initializes an instance of <see cref="Share3DPreviewClientHost"/>./>
+        /// Initializes an instance of <see cref="Share3DPreviewClientHost"/>.
         /// </summary>
         /// <param name="config">The configuration used to setup the service connection.</param>
         /// <param name="info">The local connector state.</param>
